@@ -20,7 +20,7 @@ namespace Dalnolia.Services.ProCollec.PercPacman.Worker.Repository
 
             var primeiro = _repoFirebird.CarregarTodos<dynamic>("SELECT FIRST 1 * FROM SETORES_REALIZADOS ORDER BY DATA_EXECUCAO");
 
-            if (primeiro.Count > 0)
+            if (primeiro != null && primeiro.Count > 0)
                 primeiraData = primeiro[0].DATA_EXECUCAO;
 
             return primeiraData;
@@ -55,7 +55,7 @@ namespace Dalnolia.Services.ProCollec.PercPacman.Worker.Repository
 
             // An aggregate query always returns one row, so this skips the update only when the
             // query failed; SUM over no rows yields nulls, which become 0 below.
-            if (consulta.Count > 0)
+            if (consulta != null && consulta.Count > 0)
             {
                 // On success the returned row replaces the zero default, so the caller's log
                 // reflects the stored values.

@@ -51,17 +51,19 @@ namespace Dalnolia.Services.ProCollec.PercPacman.Worker.Tests
         }
 
         [Fact]
-        public void SkipsRowsWithoutSectorOrCumprimentoAndCountsMissingStretchesAsZero()
+        public void SkipsRowsWithoutSectorOrCumprimentoOrWhoseTotalsFailAndCountsMissingStretchesAsZero()
         {
-            Insert("SETORES_ROTAS_PACMAN", [10, null]);
-            Insert("SETORES_CUMPRIMENTO", [1, null, null], [3, null, null], [4, null, null]);
-            Insert("SETORES_CUMPRIMENTO_PACMAN", [3, 10, "T"]);
+            // The sum of sector 5's stretches overflows, so its totals query fails.
+            Insert("SETORES_ROTAS_TRECHOS", [1, 1e308], [2, 1e308]);
+            Insert("SETORES_ROTAS_PACMAN", [10, null], [11, 1], [12, 2]);
+            Insert("SETORES_CUMPRIMENTO", [1, null, null], [3, null, null], [4, null, null], [5, null, null]);
+            Insert("SETORES_CUMPRIMENTO_PACMAN", [3, 10, "T"], [5, 11, "T"], [5, 12, "T"]);
             var day = new DateTime(2026, 3, 1);
-            Insert("SETORES_REALIZADOS", [day, null, 7, 1], [day, 2, 7, null], [day, 3, 7, 3], [day, 4, 7, 4]);
+            Insert("SETORES_REALIZADOS", [day, 5, 7, 5], [day, null, 7, 1], [day, 2, 7, null], [day, 3, 7, 3], [day, 4, 7, 4]);
 
             Assert.Equal(0, RunWorker("1990-01-01"));
 
-            Assert.Equal([(1, null, null), (3, 0.0, 0.0), (4, 0.0, 0.0)], Totals());
+            Assert.Equal([(1, null, null), (3, 0.0, 0.0), (4, 0.0, 0.0), (5, null, null)], Totals());
         }
 
         [Fact]
