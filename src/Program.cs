@@ -33,7 +33,7 @@ namespace Dalnolia.Services.ProCollec.PercPacman.Worker
             if (conf.UltimaData.Equals(dataPadrao))
                 conf.UltimaData = db.BuscaPrimeiroSetor();
 
-            while (true)
+            while (conf.UltimaData <= dataFim)
             {
                 Console.WriteLine("Processando dia: " + conf.UltimaData.ToString("dd/MM/yyyy"));
                 

@@ -47,7 +47,7 @@ namespace Dalnolia.Services.ProCollec.PercPacman.Worker.Tests
             Assert.Equal(0, RunWorker("1990-01-01"));
 
             Assert.Equal([(100, 200.0, 120.0), (101, 120.0, 120.0)], Totals());
-            Assert.Equal("2026-03-04", (string)JObject.Parse(File.ReadAllText(Path.Combine(_folder, "appSettings.json")))["appSettings"]["UltimaData"]);
+            Assert.Equal("2026-03-04", SavedUltimaData());
         }
 
         [Fact]
@@ -67,7 +67,7 @@ namespace Dalnolia.Services.ProCollec.PercPacman.Worker.Tests
         }
 
         [Fact]
-        public void ResumesFromSavedDayLeavingEarlierDaysUntouched()
+        public void ResumesFromSavedDayLeavingEarlierDaysUntouchedAndNeverPastTheLastDay()
         {
             Insert("SETORES_CUMPRIMENTO", [1, null, null], [3, null, null]);
             Insert("SETORES_REALIZADOS", [new DateTime(2026, 3, 1), 1, 7, 1], [new DateTime(2026, 3, 3), 3, 7, 3]);
@@ -75,6 +75,10 @@ namespace Dalnolia.Services.ProCollec.PercPacman.Worker.Tests
             Assert.Equal(0, RunWorker("2026-03-02"));
 
             Assert.Equal([(1, null, null), (3, 0.0, 0.0)], Totals());
+
+            // A run with every day done leaves the saved day for the days still to come.
+            Assert.Equal(0, RunWorker("2026-03-04"));
+            Assert.Equal("2026-03-04", SavedUltimaData());
         }
 
         [Fact]
@@ -107,6 +111,9 @@ namespace Dalnolia.Services.ProCollec.PercPacman.Worker.Tests
             worker.WaitForExit();
             return worker.ExitCode;
         }
+
+        private string SavedUltimaData() =>
+            (string)JObject.Parse(File.ReadAllText(Path.Combine(_folder, "appSettings.json")))["appSettings"]["UltimaData"];
 
         private void Insert(string table, params object[][] rows)
         {
