@@ -54,17 +54,17 @@ namespace Dalnolia.Services.ProCollec.PercPacman.Worker.Repository
 
     public class RepositoryFirebird : RepositoryData
     {
-        private readonly string _connectinString;
+        private readonly string _connectionString;
 
         public RepositoryFirebird(string connectionString)
         {
-            _connectinString = connectionString;
+            _connectionString = connectionString;
         }
 
         /// <summary>
         /// Each access creates a new connection, which the using blocks above dispose after one
         /// statement.
         /// </summary>
-        public override IDbConnection newConnection => new FbConnection(_connectinString);
+        public override IDbConnection newConnection => new FbConnection(_connectionString);
     }
 }
