@@ -30,14 +30,14 @@ namespace Dalnolia.Services.ProCollec.PercPacman.Worker.Repository
         {
             // With no rows the end day falls back to today, so the walk runs through the current
             // date.
-            DateTime primeiraData = DateTime.Now.Date;
+            DateTime ultimaData = DateTime.Now.Date;
 
             var ultimo = _repoFirebird.CarregarTodos<dynamic>("SELECT FIRST 1 * FROM SETORES_REALIZADOS ORDER BY DATA_EXECUCAO DESC");
 
             if (ultimo.Count > 0)
-                primeiraData = ultimo[0].DATA_EXECUCAO;
+                ultimaData = ultimo[0].DATA_EXECUCAO;
 
-            return primeiraData;
+            return ultimaData;
         }
 
         public dynamic CarregarTotalSetor(int codigoSetorCumprimento)
