@@ -1,4 +1,3 @@
-using Dalnolia.Services.ProCollec.PercPacman.Worker;
 using Dalnolia.Services.ProCollec.PercPacman.Worker.Repository;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
